@@ -6,9 +6,9 @@ cd "$(dirname "$0")"
 
 install() {
   local missing=()
-  command -v mono >/dev/null || missing+=(mono-complete)
-  command -v wkhtmltopdf >/dev/null || missing+=(wkhtmltopdf)
-  command -v mariadbd >/dev/null || missing+=(mariadb-server)
+  for package in mono-complete wkhtmltopdf mariadb-server; do
+    dpkg -s "$package" >/dev/null 2>&1 || missing+=("$package")
+  done
   if [ ${#missing[@]} -gt 0 ]; then
     apt-get update
     DEBIAN_FRONTEND=noninteractive apt-get install -y "${missing[@]}"
