@@ -33,19 +33,18 @@ namespace IntegratedDocumentManagement
                 var http = new System.Net.Http.HttpClient(new TwilioRedirect(new Uri(twilioApiUrl)));
                 TwilioClient.SetRestClient(new TwilioRestClient(sid, token, httpClient: new SystemNetHttpClient(http)));
             }
-            var hosts = new[] { Open(typeof(IdmJsonService), typeof(IIdmJsonService), baseUrl + "/IdmJsonService.svc"),
-                                Open(typeof(DocumentConversion), typeof(IDocumentConversion), baseUrl + "/DocumentConversion.svc") };
+            Open(typeof(IdmJsonService), typeof(IIdmJsonService), baseUrl + "/IdmJsonService.svc");
+            Open(typeof(DocumentConversion), typeof(IDocumentConversion), baseUrl + "/DocumentConversion.svc");
             Console.WriteLine("Serving on " + baseUrl);
             Thread.Sleep(Timeout.Infinite);
         }
 
-        static WebServiceHost Open(Type service, Type contract, string address)
+        static void Open(Type service, Type contract, string address)
         {
             var host = new WebServiceHost(service, new Uri(address));
             var binding = new WebHttpBinding { MaxReceivedMessageSize = int.MaxValue, ReaderQuotas = XmlDictionaryReaderQuotas.Max };
             host.AddServiceEndpoint(contract, binding, "").Behaviors.Add(new JsonPartsBehavior());
             host.Open();
-            return host;
         }
     }
 

@@ -144,7 +144,7 @@ namespace IDM.Tests
         [Fact]
         public void ShortUrlWithApiKeyShortensAndRefusesAWrongKey()
         {
-            var api = "http://" + (string)StandIns["Urls"].ToString().Split('/')[2] + "/urlshortener/v1/url";
+            var api = (string)StandIns["Urls"] + "/urlshortener/v1/url";
             var shortner = new GoogleUrlShortner();
             var first = shortner.getShortUrlWithApi(api, (string)StandIns["ShortenerApiKey"], "http://example.org/a");
             var second = shortner.getShortUrlWithApi(api, (string)StandIns["ShortenerApiKey"], "http://example.org/b");

@@ -39,11 +39,11 @@ static class Documents
             JsonObject item;
             lock (items)
             {
-                var pid = (string)upload["entityName"] + "-" + (items.Count + 1) + "-1-LATEST";
+                var id = (items.Count + 1).ToString();
                 item = new JsonObject
                 {
                     ["createdTS"] = DateTime.UtcNow.ToString("o"), ["filename"] = resources.Count > 0 ? (string)resources[0]["filename"] : null,
-                    ["size"] = resources.Count > 0 ? (string)resources[0]["size"] : null, ["pid"] = pid, ["id"] = (items.Count + 1).ToString(),
+                    ["size"] = resources.Count > 0 ? (string)resources[0]["size"] : null, ["pid"] = (string)upload["entityName"] + "-" + id + "-1-LATEST", ["id"] = id,
                     ["version"] = "1", ["entityName"] = (string)upload["entityName"], ["attrs"] = new JsonObject { ["attr"] = attrs },
                     ["resrs"] = new JsonObject { ["res"] = resources }, ["acl"] = upload["acl"]?.DeepClone()
                 };
@@ -62,13 +62,12 @@ static class Documents
         var queries = (await ReadBody(request))?["queries"]?["query"] as JsonArray;
         if (queries == null)
             return Error(400, "the body must hold queries.query");
-        static JsonArray Arguments(JsonNode query) => query["arguments"]?["argument"]?.AsArray() ?? new JsonArray();
         var unknown = queries.SelectMany(Arguments).Select(argument => (string)argument["operator"]).Where(op => op != "=" && op != "!=").ToList();
         if (unknown.Count > 0)
             return Error(400, "unknown operator " + unknown[0]);
         List<JsonObject> found;
         lock (items)
-            found = items.Where(item => queries.Any(query => Matches(item, query, Arguments(query)))).ToList();
+            found = items.Where(item => queries.Any(query => Matches(item, query))).ToList();
         if (!listItems)
             return Results.Json(new { items = new { searchCount = found.Count.ToString() } });
         int offset = int.TryParse(request.Query["$offset"], out var o) ? o : 0;
@@ -80,13 +79,15 @@ static class Documents
         return Results.Json(new JsonObject { ["items"] = result });
     }
 
+    static JsonArray Arguments(JsonNode query) => query["arguments"]?["argument"]?.AsArray() ?? new JsonArray();
+
     /// <summary>The item is of one of the query's entities and its arguments hold, each joined to
     /// those before it by its logicalType (AND or OR).</summary>
-    static bool Matches(JsonObject item, JsonNode query, JsonArray arguments)
+    static bool Matches(JsonObject item, JsonNode query)
     {
         var entities = (string)query["entities"];
         bool? holdsAll = null;
-        foreach (var argument in arguments)
+        foreach (var argument in Arguments(query))
         {
             string key = (string)argument["key"], value = (string)argument["value"], op = (string)argument["operator"];
             bool has = item["attrs"]["attr"].AsArray().Any(attr => (string)attr["name"] == key && (string)attr["value"] == value);
