@@ -18,7 +18,7 @@ install() {
 database() {
   mysqladmin ping --silent 2>/dev/null || service mariadb start
   mysql -e "CREATE DATABASE IF NOT EXISTS idm; CREATE USER IF NOT EXISTS 'idm'@'%' IDENTIFIED BY 'idm'; GRANT ALL ON idm.* TO 'idm'@'%';"
-  mysql idm < 001_MELNELINIDMBusiness/sql/idm.sql
+  mysql idm < MELNELIN.IDM.Business/sql/idm.sql
 }
 
 wait_port() {
@@ -42,7 +42,7 @@ start() {
   trap stop EXIT
   dotnet stubs/StandIns/bin/Debug/net10.0/StandIns.dll > .run/standins.log 2>&1 &
   echo $! > .run/standins.pid
-  (cd 003_IntegratedDocumentManagement/bin/Debug/net48 && exec mono IntegratedDocumentManagement.exe) > .run/service.log 2>&1 &
+  (cd IntegratedDocumentManagement/bin/Debug/net48 && exec mono IntegratedDocumentManagement.exe) > .run/service.log 2>&1 &
   echo $! > .run/service.pid
   wait_port 5080 && wait_port 14330 && wait_port 8080
 }

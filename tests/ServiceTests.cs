@@ -19,7 +19,7 @@ namespace IDM.Tests
     public class ServiceTests
     {
         static readonly string Root = FindRoot(AppDomain.CurrentDomain.BaseDirectory);
-        static readonly XDocument AppConfig = XDocument.Load(Path.Combine(Root, "003_IntegratedDocumentManagement", "App.config"));
+        static readonly XDocument AppConfig = XDocument.Load(Path.Combine(Root, "IntegratedDocumentManagement", "App.config"));
         static readonly JObject StandIns = JObject.Parse(File.ReadAllText(Path.Combine(Root, "stubs", "StandIns", "appsettings.json")));
         static readonly HttpClient Http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
         static readonly string Unique = Guid.NewGuid().ToString("N").Substring(0, 8);
