@@ -153,8 +153,8 @@ namespace IntegratedDocumentManagement
         }
         public List<IDMAtrributes> getAttributesMapping(string session, string product, string dealercode)
         {
-            DataSet dsDocuments = null;
-            List<IDMAtrributes> AttributesMappingtList = null;
+            DataSet dsMapping = null;
+            List<IDMAtrributes> AttributesMappingList = null;
             try
             {
                 if (IDMManager == null)
@@ -163,19 +163,19 @@ namespace IntegratedDocumentManagement
                 }
                 string logparameters = "session- " + session + "product- " + product + "dealercode- " + dealercode;
                 IDMManager.writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - " + "Inside getAttributesMapping Method Param" + logparameters + " - Start");
-                dsDocuments = IDMManager.getAttributesMapping(session, product, dealercode);
-                if (dsDocuments != null && dsDocuments.Tables[0].Rows.Count > 0)
+                dsMapping = IDMManager.getAttributesMapping(session, product, dealercode);
+                if (dsMapping != null && dsMapping.Tables[0].Rows.Count > 0)
                 {
-                    AttributesMappingtList = new List<IDMAtrributes>();
-                    for (int i = 0; i < dsDocuments.Tables[0].Rows.Count; i++)
+                    AttributesMappingList = new List<IDMAtrributes>();
+                    for (int i = 0; i < dsMapping.Tables[0].Rows.Count; i++)
                     {
-                        IDMAtrributes objatrr = new IDMAtrributes();
+                        IDMAtrributes objAttr = new IDMAtrributes();
 
 
-                        objatrr.AttributeType = dsDocuments.Tables[0].Rows[i]["AttributeType"].ToString();
-                        objatrr.AttributeValue = dsDocuments.Tables[0].Rows[i]["AttributeValue"].ToString();
+                        objAttr.AttributeType = dsMapping.Tables[0].Rows[i]["AttributeType"].ToString();
+                        objAttr.AttributeValue = dsMapping.Tables[0].Rows[i]["AttributeValue"].ToString();
 
-                        AttributesMappingtList.Add(objatrr);
+                        AttributesMappingList.Add(objAttr);
                     }
                 }
                 IDMManager.writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - " + "Inside getAttributesMapping Method End");
@@ -186,13 +186,13 @@ namespace IntegratedDocumentManagement
                 string requestbody = OperationContext.Current.RequestContext.RequestMessage.ToString();
                 string EndpointURL = OperationContext.Current.IncomingMessageHeaders.To.PathAndQuery;
             }
-            return AttributesMappingtList;
+            return AttributesMappingList;
         }
 
         public List<Argument> getSearchQueryMapping(string session,string searchby,string product, string dealercode)
         {
-            DataSet dsDocuments = null;
-            List<Argument> SearchQueryMappingtList = null;
+            DataSet dsMapping = null;
+            List<Argument> SearchQueryMappingList = null;
             try
             {
                 if (IDMManager == null)
@@ -201,20 +201,20 @@ namespace IntegratedDocumentManagement
                 }
                 string logparameters = "session- " + session + "searchby- " + searchby + "product- " + product + "dealercode- " + dealercode;
                 IDMManager.writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - " + "Inside getSearchQueryMapping Method Param" + logparameters + " - Start");
-                dsDocuments = IDMManager.getSearchQueryMapping(session, searchby, product, dealercode); 
-                if (dsDocuments != null && dsDocuments.Tables[0].Rows.Count > 0)
+                dsMapping = IDMManager.getSearchQueryMapping(session, searchby, product, dealercode); 
+                if (dsMapping != null && dsMapping.Tables[0].Rows.Count > 0)
                 {
-                    SearchQueryMappingtList = new List<Argument>();
-                    for (int i = 0; i < dsDocuments.Tables[0].Rows.Count; i++)
+                    SearchQueryMappingList = new List<Argument>();
+                    for (int i = 0; i < dsMapping.Tables[0].Rows.Count; i++)
                     {
-                        Argument objAgr = new Argument();
+                        Argument objArg = new Argument();
 
-                        objAgr.key = dsDocuments.Tables[0].Rows[i]["AttributeType"].ToString();
-                        objAgr.@operator = dsDocuments.Tables[0].Rows[i]["Operator"].ToString();
-                        objAgr.value = dsDocuments.Tables[0].Rows[i]["AttributeValue"].ToString();
-                        objAgr.logicalType = dsDocuments.Tables[0].Rows[i]["LogicalType"].ToString();
+                        objArg.key = dsMapping.Tables[0].Rows[i]["AttributeType"].ToString();
+                        objArg.@operator = dsMapping.Tables[0].Rows[i]["Operator"].ToString();
+                        objArg.value = dsMapping.Tables[0].Rows[i]["AttributeValue"].ToString();
+                        objArg.logicalType = dsMapping.Tables[0].Rows[i]["LogicalType"].ToString();
 
-                        SearchQueryMappingtList.Add(objAgr);
+                        SearchQueryMappingList.Add(objArg);
                     }
                 }
                 IDMManager.writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - " + "Inside getSearchQueryMapping Method End");
@@ -225,7 +225,7 @@ namespace IntegratedDocumentManagement
                 string requestbody = OperationContext.Current.RequestContext.RequestMessage.ToString();
                 string EndpointURL = OperationContext.Current.IncomingMessageHeaders.To.PathAndQuery;
             }
-            return SearchQueryMappingtList;
+            return SearchQueryMappingList;
         }
 
         public ResonseMessages send_SMS(string smsbody, string numbers, string url)

@@ -96,16 +96,16 @@ namespace MELNELIN.IDM.Business
             }
             catch (WebException ex)
             {
-                string responseText3 = string.Empty;
+                string errorText = string.Empty;
                 if (ex.Response != null)
                 {
-                    using (WebResponse response3 = ex.Response)
+                    using (WebResponse errorResponse = ex.Response)
                     {
-                        var httpResponse3 = (HttpWebResponse)response3;
+                        var errorHttpResponse = (HttpWebResponse)errorResponse;
 
-                        using (Stream responseStream3 = response3.GetResponseStream())
+                        using (Stream errorStream = errorResponse.GetResponseStream())
                         {
-                            responseText3 = new StreamReader(responseStream3).ReadToEnd();
+                            errorText = new StreamReader(errorStream).ReadToEnd();
 
                         }
                     }

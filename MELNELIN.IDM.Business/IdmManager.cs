@@ -21,13 +21,13 @@ namespace MELNELIN.IDM.Business
         /// These settings are read once when the type is first used; a missing key throws at that
         /// point and makes the type unusable for the process lifetime.
         /// </summary>
-        static string baseUrl = ConfigurationManager.AppSettings["TokenUrl"].ToString();
+        static string tokenUrl = ConfigurationManager.AppSettings["TokenUrl"].ToString();
         static string clientId = ConfigurationManager.AppSettings["clientId"].ToString();
         static string clientSecret = ConfigurationManager.AppSettings["clientSecret"].ToString();
         static string saak = ConfigurationManager.AppSettings["saak"].ToString();
         static string sask = ConfigurationManager.AppSettings["sask"].ToString();
 
-        private string ValidateResponseAndSignInAsync(TokenResponse response)
+        private string ValidateResponse(TokenResponse response)
         {
             // Returns null rather than throwing when the token response holds no access token, so
             // callers must check for null.
@@ -47,7 +47,7 @@ namespace MELNELIN.IDM.Business
         {
             writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - Inside IdmManager.GetIONToken Method Start");
             var client = new OAuth2Client(
-             new Uri(baseUrl),
+             new Uri(tokenUrl),
              clientId,
              clientSecret, 
              OAuth2Client.ClientAuthenticationStyle.BasicAuthentication);
@@ -55,7 +55,7 @@ namespace MELNELIN.IDM.Business
             // Blocks on the async call with .Result; a failure surfaces as an AggregateException.
             TokenResponse response = client.RequestResourceOwnerPasswordAsync(saak, sask).Result;
             writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - Inside IdmManager.GetIONToken Method End");
-            return ValidateResponseAndSignInAsync(response);
+            return ValidateResponse(response);
 
         }
 
@@ -65,7 +65,7 @@ namespace MELNELIN.IDM.Business
         /// </summary>
         public string MakeRequest(string accessToken, string PostData, string RequestUrl, bool isJson)
         {
-            string HotlistUpdateResponse = string.Empty;
+            string responseBody = string.Empty;
 
 
             try
@@ -109,8 +109,8 @@ namespace MELNELIN.IDM.Business
                     // other non-200 success codes.
                     if (response.StatusCode != HttpStatusCode.OK)
                     {
-                        var message1 = String.Format("Request failed. Received HTTP {0}", response.StatusCode);
-                        throw new ApplicationException(message1);
+                        var message = String.Format("Request failed. Received HTTP {0}", response.StatusCode);
+                        throw new ApplicationException(message);
                     }
                     using (Stream responseStream = response.GetResponseStream())
                     {
@@ -118,7 +118,7 @@ namespace MELNELIN.IDM.Business
                         {
                             using (StreamReader reader = new StreamReader(responseStream))
                             {
-                                HotlistUpdateResponse = reader.ReadToEnd();
+                                responseBody = reader.ReadToEnd();
                             }
                         }
                     }
@@ -126,22 +126,22 @@ namespace MELNELIN.IDM.Business
             }
             catch (WebException ex)
             {
-                string responseText3 = string.Empty;
+                string errorText = string.Empty;
                 if (ex.Response != null)
                 {
-                    using (WebResponse response3 = ex.Response)
+                    using (WebResponse errorResponse = ex.Response)
                     {
-                        var httpResponse3 = (HttpWebResponse)response3;
-                        using (Stream responseStream3 = response3.GetResponseStream())
+                        var errorHttpResponse = (HttpWebResponse)errorResponse;
+                        using (Stream errorStream = errorResponse.GetResponseStream())
                         {
-                            responseText3 = new StreamReader(responseStream3).ReadToEnd();
+                            errorText = new StreamReader(errorStream).ReadToEnd();
 
                         }
                     }
                 }
             }
 
-            return HotlistUpdateResponse;
+            return responseBody;
         }
 
         /// <summary>
