@@ -26,9 +26,9 @@ namespace IntegratedDocumentManagement
                 objectConfig.SetLoadImages(true).SetPrintBackground(true).SetScreenMediaType(true).SetCreateExternalLinks(true);
                 GlobalConfig globalConfig = new GlobalConfig();
                 globalConfig.SetMargins(new Margins(2, 2, 2, 2)).SetPaperSize(PaperKind.A4Extra);
-                PdfBytes = new SynchronizedPechkin(globalConfig).Convert(objectConfig, System.Web.HttpUtility.UrlDecode(html));
+                PdfBytes = new SynchronizedPechkin(globalConfig).Convert(objectConfig, HttpUtility.UrlDecode(html));
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                string  requestbody = OperationContext.Current.RequestContext.RequestMessage.ToString();
                string EndpointURL = OperationContext.Current.IncomingMessageHeaders.To.PathAndQuery;

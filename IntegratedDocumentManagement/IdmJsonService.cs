@@ -253,7 +253,6 @@ namespace IntegratedDocumentManagement
 
             TwilioClient.Init(accountSid, authToken);
             List<string> numberlist = new List<string>(numbers.Split(','));
-            Dictionary<string, string> dicMsg = new Dictionary<string, string>();
 
             foreach (string num in numberlist)
             {
@@ -262,7 +261,7 @@ namespace IntegratedDocumentManagement
                 {
                         if (num != null && num != "")
                         {
-                            var message = Twilio.Rest.Api.V2010.Account.MessageResource.Create(
+                            Twilio.Rest.Api.V2010.Account.MessageResource.Create(
                             new Twilio.Types.PhoneNumber(num),
                             from: new Twilio.Types.PhoneNumber(ConfigurationManager.AppSettings["TwilioFromnumber"].ToString()),
                             body: smsbody + " " + shortUrl);
@@ -274,7 +273,7 @@ namespace IntegratedDocumentManagement
                 catch(Exception ex)
                 {
                     smsStatus.receiverNumber = num;
-                    smsStatus.message = ex.Message.ToString();
+                    smsStatus.message = ex.Message;
                     resMsg.messageStatus.Add(smsStatus);
                 }
             }

@@ -21,20 +21,17 @@ namespace MELNELIN.IDM.Business
         public string getShortUrlUsingTinyUrl(string TinyURL, string strURL)
         {
             string reqUrl = TinyURL + strURL.ToLower();
-
-            {
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(reqUrl);
-                request.Method = "GET";
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-                StreamReader strmRead = new StreamReader(response.GetResponseStream());
-                string responseData = strmRead.ReadToEnd();
-                strmRead.Close();
-                response.Close();
-                request.Abort();
-                // The raw response body is returned as the short link; nothing checks its status
-                // or format.
-                return responseData;
-            }
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(reqUrl);
+            request.Method = "GET";
+            HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+            StreamReader strmRead = new StreamReader(response.GetResponseStream());
+            string responseData = strmRead.ReadToEnd();
+            strmRead.Close();
+            response.Close();
+            request.Abort();
+            // The raw response body is returned as the short link; nothing checks its status
+            // or format.
+            return responseData;
         }
 
         public string getShortUrlWithApi(string apiurl, string apikey, string url)
@@ -58,7 +55,6 @@ namespace MELNELIN.IDM.Business
 
                 if (!string.IsNullOrEmpty(param))
                 {
-                    UTF8Encoding encoding = new UTF8Encoding();
                     byte[] bytes = Encoding.GetEncoding("UTF-8").GetBytes(param);
                     httpWebRequest.ContentLength = bytes.Length;
                     using (Stream stream = httpWebRequest.GetRequestStream())
@@ -87,8 +83,7 @@ namespace MELNELIN.IDM.Business
                         }
                     }
 
-                    GoogleApiObject thisJson = new GoogleApiObject();
-                    thisJson = JsonDeserialize<GoogleApiObject>(response);
+                    GoogleApiObject thisJson = JsonDeserialize<GoogleApiObject>(response);
                     // Only the id field of the reply is kept and returned as the short link.
                     response = thisJson.id;
                 }
@@ -101,7 +96,6 @@ namespace MELNELIN.IDM.Business
                 {
                     using (WebResponse errorResponse = ex.Response)
                     {
-                        var errorHttpResponse = (HttpWebResponse)errorResponse;
 
                         using (Stream errorStream = errorResponse.GetResponseStream())
                         {
@@ -127,7 +121,7 @@ namespace MELNELIN.IDM.Business
             if (jsonString != "" && jsonString != null)
             {
                 DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(T));
-                var places = JObject.Parse(jsonString);
+                JObject.Parse(jsonString);
                 // A string target is wrapped in quotes so the serializer reads it as a JSON string
                 // literal.
                 if (typeof(T) == typeof(string))

@@ -94,7 +94,6 @@ namespace MELNELIN.IDM.Business
 
                 if (!string.IsNullOrEmpty(PostData))
                 {
-                    UTF8Encoding encoding = new UTF8Encoding();
                     byte[] bytes = Encoding.GetEncoding("UTF-8").GetBytes(PostData);
                     request.ContentLength = bytes.Length;
                     using (Stream stream = request.GetRequestStream()) 
@@ -131,7 +130,6 @@ namespace MELNELIN.IDM.Business
                 {
                     using (WebResponse errorResponse = ex.Response)
                     {
-                        var errorHttpResponse = (HttpWebResponse)errorResponse;
                         using (Stream errorStream = errorResponse.GetResponseStream())
                         {
                             errorText = new StreamReader(errorStream).ReadToEnd();
@@ -177,7 +175,6 @@ namespace MELNELIN.IDM.Business
                 // Fill reuses the already-open connection and leaves it open, which is why it is
                 // closed explicitly below.
                 SqlDataAdapter da = new SqlDataAdapter(command);
-                da.SelectCommand = command;
 
                 dsResult = new DataSet();
                 writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - Inside IdmManager.getAttributesMapping Method  Dataset fill  Start");
@@ -228,7 +225,6 @@ namespace MELNELIN.IDM.Business
                 command.Parameters.Add("@Product", SqlDbType.NVarChar).Value = product;
 
                 SqlDataAdapter da = new SqlDataAdapter(command);
-                da.SelectCommand = command;
 
                 dsResult = new DataSet();
                 writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - Inside IdmManager.getSearchQueryMapping Method  Dataset fill  Start");
@@ -267,22 +263,15 @@ namespace MELNELIN.IDM.Business
                 if (!File.Exists(LogPath))
                 {
                     FileStream fstr = File.Create(LogPath);
-                    {
-                        fstr.Close();
-                    }
+                    fstr.Close();
                 }
-                {
 
-                    // The whole file is read and rewritten on each call, so the cost grows with
-                    // log size and concurrent callers can overwrite each other's lines.
-                    string existingContents = File.ReadAllText(LogPath);
-                    File.WriteAllText(LogPath, "");
-                    File.WriteAllText(LogPath, existingContents = existingContents + LogText);
-
-
-                }
+                // The whole file is read and rewritten on each call, so the cost grows with
+                // log size and concurrent callers can overwrite each other's lines.
+                string existingContents = File.ReadAllText(LogPath);
+                File.WriteAllText(LogPath, existingContents + LogText);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
