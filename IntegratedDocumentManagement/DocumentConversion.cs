@@ -23,7 +23,7 @@ namespace IntegratedDocumentManagement
             try
             {
                 ObjectConfig objectConfig = new ObjectConfig();
-                objectConfig.SetLoadImages(true).SetPrintBackground(true).SetScreenMediaType(true).SetCreateExternalLinks(true);
+                objectConfig.SetLoadImages(true).SetPrintBackground(true).SetScreenMediaType(true).SetCreateExternalLinks(true).SetAllowLocalContent(false);
                 GlobalConfig globalConfig = new GlobalConfig();
                 globalConfig.SetMargins(new Margins(2, 2, 2, 2)).SetPaperSize(PaperKind.A4Extra);
                 PdfBytes = new SynchronizedPechkin(globalConfig).Convert(objectConfig, HttpUtility.UrlDecode(html));

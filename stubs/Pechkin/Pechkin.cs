@@ -25,6 +25,7 @@ namespace Pechkin
         public ObjectConfig SetPrintBackground(bool print) { return Switch(print, "--background", "--no-background"); }
         public ObjectConfig SetScreenMediaType(bool screen) { return Switch(screen, "--no-print-media-type", "--print-media-type"); }
         public ObjectConfig SetCreateExternalLinks(bool create) { return Switch(create, "--enable-external-links", "--disable-external-links"); }
+        public ObjectConfig SetAllowLocalContent(bool allow) { return Switch(allow, "--enable-local-file-access", "--disable-local-file-access"); }
     }
 
     public class GlobalConfig
