@@ -32,6 +32,7 @@ namespace IntegratedDocumentManagement
             {
                string  requestbody = OperationContext.Current.RequestContext.RequestMessage.ToString();
                string EndpointURL = OperationContext.Current.IncomingMessageHeaders.To.PathAndQuery;
+               throw;
             }
             return PdfBytes;
         }
