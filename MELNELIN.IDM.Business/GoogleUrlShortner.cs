@@ -15,12 +15,12 @@ namespace MELNELIN.IDM.Business
     public class GoogleUrlShortner
     {
         /// <summary>
-        /// The long URL is lower-cased and appended directly to the service address, so TinyURL
+        /// The long URL is escaped and appended to the service address, so TinyURL
         /// must end with whatever prefix or query key the service expects.
         /// </summary>
         public string getShortUrlUsingTinyUrl(string TinyURL, string strURL)
         {
-            string reqUrl = TinyURL + strURL.ToLower();
+            string reqUrl = TinyURL + Uri.EscapeDataString(strURL);
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(reqUrl);
             request.Method = "GET";
             HttpWebResponse response = (HttpWebResponse)request.GetResponse();

@@ -129,7 +129,7 @@ namespace IDM.Tests
         [Fact]
         public void SendSmsSendsAShortLinkAndReportsEachNumber()
         {
-            var longUrl = "http://example.org/offer?id=" + Unique;
+            var longUrl = "http://example.org/Offer?id=" + Unique + "&page=Terms";
             var reply = Call("IdmJsonService.svc/sendSMS", new { smsbody = "Offer " + Unique, numbers = "+15550001111,not-a-number", url = longUrl });
             var statuses = reply["messageStatus"].ToDictionary(s => (string)s["receiverNumber"], s => (string)s["message"]);
             Assert.Equal("", statuses["+15550001111"]);

@@ -1,6 +1,6 @@
 // Stands in for two link shorteners that share one table of short links: a TinyURL-style GET whose
-// long URL is the raw rest of the query after "url=" (answered as plain text), and a Google-style
-// POST ?key=K with the body {'longUrl':'...'}. Each short link redirects to its long URL.
+// long URL is the query parameter "url" (answered as plain text), and a Google-style
+// POST ?key=K with the JSON body {"longUrl":"..."}. Each short link redirects to its long URL.
 using System.Collections.Concurrent;
 using Newtonsoft.Json.Linq;
 
@@ -19,9 +19,8 @@ static class Shorteners
     {
         app.MapGet("/api-create.php", (HttpRequest request) =>
         {
-            var query = request.QueryString.Value ?? "";
-            int start = query.IndexOf("url=");
-            return start < 0 || start + 4 == query.Length ? Results.BadRequest("url is missing") : Results.Text(Shorten(request, query.Substring(start + 4)));
+            string longUrl = request.Query["url"];
+            return string.IsNullOrEmpty(longUrl) ? Results.BadRequest("url is missing") : Results.Text(Shorten(request, longUrl));
         });
         app.MapPost("/urlshortener/v1/url", async (HttpRequest request) =>
         {
