@@ -38,9 +38,7 @@ namespace MELNELIN.IDM.Business
         {
 
             string response = string.Empty;
-            // The long URL is spliced into the body unescaped, so a quote inside it changes the
-            // JSON text that is sent.
-            string param = "{'longUrl':'" + url + "'}";
+            string param = new JObject { ["longUrl"] = url }.ToString();
 
             try
             {
