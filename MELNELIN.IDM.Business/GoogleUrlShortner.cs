@@ -23,15 +23,17 @@ namespace MELNELIN.IDM.Business
             string reqUrl = TinyURL + Uri.EscapeDataString(strURL);
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(reqUrl);
             request.Method = "GET";
-            HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-            StreamReader strmRead = new StreamReader(response.GetResponseStream());
-            string responseData = strmRead.ReadToEnd();
-            strmRead.Close();
-            response.Close();
-            request.Abort();
-            // The raw response body is returned as the short link; nothing checks its status
-            // or format.
-            return responseData;
+            using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+            {
+                StreamReader strmRead = new StreamReader(response.GetResponseStream());
+                string responseData = strmRead.ReadToEnd();
+                strmRead.Close();
+                response.Close();
+                request.Abort();
+                // The raw response body is returned as the short link; nothing checks its status
+                // or format.
+                return responseData;
+            }
         }
 
         public string getShortUrlWithApi(string apiurl, string apikey, string url)
