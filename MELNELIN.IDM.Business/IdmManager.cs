@@ -158,32 +158,32 @@ namespace MELNELIN.IDM.Business
                 SQLConnectionstring = ConfigurationManager.ConnectionStrings["Dbconnection"].ConnectionString;
                 writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - Inside IdmManager.getAttributesMapping Method ConnectionString read");
 
-                // The connection is closed only on the success path; if Open or Fill throws it is
-                // left for the pool to reclaim.
-                SqlConnection conn = new SqlConnection(SQLConnectionstring);
-                writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - Inside IdmManager.getAttributesMapping Method  Connection Open Start");
-                conn.Open();
-                writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - Inside IdmManager.getAttributesMapping Method  Connection Open End");
-                SqlCommand command = new SqlCommand();
-                command.Connection = conn;
-                command.CommandText = "[usp_GetIDMAttributes]";
-                command.CommandType = CommandType.StoredProcedure;
-                command.Parameters.Add("@Session", SqlDbType.NVarChar).Value = session;
-                command.Parameters.Add("@DealerCode", SqlDbType.NVarChar).Value = dealercode;
-                command.Parameters.Add("@Product", SqlDbType.NVarChar).Value = product;
+                using (SqlConnection conn = new SqlConnection(SQLConnectionstring))
+                {
+                    writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - Inside IdmManager.getAttributesMapping Method  Connection Open Start");
+                    conn.Open();
+                    writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - Inside IdmManager.getAttributesMapping Method  Connection Open End");
+                    SqlCommand command = new SqlCommand();
+                    command.Connection = conn;
+                    command.CommandText = "[usp_GetIDMAttributes]";
+                    command.CommandType = CommandType.StoredProcedure;
+                    command.Parameters.Add("@Session", SqlDbType.NVarChar).Value = session;
+                    command.Parameters.Add("@DealerCode", SqlDbType.NVarChar).Value = dealercode;
+                    command.Parameters.Add("@Product", SqlDbType.NVarChar).Value = product;
 
-                // Fill reuses the already-open connection and leaves it open, which is why it is
-                // closed explicitly below.
-                SqlDataAdapter da = new SqlDataAdapter(command);
+                    // Fill reuses the already-open connection and leaves it open, which is why it is
+                    // closed explicitly below.
+                    SqlDataAdapter da = new SqlDataAdapter(command);
 
-                dsResult = new DataSet();
-                writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - Inside IdmManager.getAttributesMapping Method  Dataset fill  Start");
-                da.Fill(dsResult);
-                writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - Inside IdmManager.getAttributesMapping Method  Dataset fill End");
-                writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - Inside IdmManager.getAttributesMapping Method  Connection Close Start");
-                conn.Close();
-                writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - Inside IdmManager.getAttributesMapping Method  Connection Close End");
-                writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - Inside IdmManager.getAttributesMapping Method -End");
+                    dsResult = new DataSet();
+                    writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - Inside IdmManager.getAttributesMapping Method  Dataset fill  Start");
+                    da.Fill(dsResult);
+                    writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - Inside IdmManager.getAttributesMapping Method  Dataset fill End");
+                    writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - Inside IdmManager.getAttributesMapping Method  Connection Close Start");
+                    conn.Close();
+                    writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - Inside IdmManager.getAttributesMapping Method  Connection Close End");
+                    writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - Inside IdmManager.getAttributesMapping Method -End");
+                }
             }
             catch (Exception ex)
             {
@@ -211,29 +211,31 @@ namespace MELNELIN.IDM.Business
                 SQLConnectionstring = ConfigurationManager.ConnectionStrings["Dbconnection"].ConnectionString;
                 writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - Inside IdmManager.getSearchQueryMapping Method ConnectionString read");
 
-                SqlConnection conn = new SqlConnection(SQLConnectionstring);
-                writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - Inside IdmManager.getSearchQueryMapping Method  Connection Open Start");
-                conn.Open();
-                writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - Inside IdmManager.getSearchQueryMapping Method  Connection Open End");
-                SqlCommand command = new SqlCommand();
-                command.Connection = conn;
-                command.CommandText = "[usp_GetIDMSearchQuery]";
-                command.CommandType = CommandType.StoredProcedure;
-                command.Parameters.Add("@SearchBy", SqlDbType.NVarChar).Value = searchby;
-                command.Parameters.Add("@Session", SqlDbType.NVarChar).Value = session;
-                command.Parameters.Add("@DealerCode", SqlDbType.NVarChar).Value = dealercode;
-                command.Parameters.Add("@Product", SqlDbType.NVarChar).Value = product;
+                using (SqlConnection conn = new SqlConnection(SQLConnectionstring))
+                {
+                    writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - Inside IdmManager.getSearchQueryMapping Method  Connection Open Start");
+                    conn.Open();
+                    writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - Inside IdmManager.getSearchQueryMapping Method  Connection Open End");
+                    SqlCommand command = new SqlCommand();
+                    command.Connection = conn;
+                    command.CommandText = "[usp_GetIDMSearchQuery]";
+                    command.CommandType = CommandType.StoredProcedure;
+                    command.Parameters.Add("@SearchBy", SqlDbType.NVarChar).Value = searchby;
+                    command.Parameters.Add("@Session", SqlDbType.NVarChar).Value = session;
+                    command.Parameters.Add("@DealerCode", SqlDbType.NVarChar).Value = dealercode;
+                    command.Parameters.Add("@Product", SqlDbType.NVarChar).Value = product;
 
-                SqlDataAdapter da = new SqlDataAdapter(command);
+                    SqlDataAdapter da = new SqlDataAdapter(command);
 
-                dsResult = new DataSet();
-                writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - Inside IdmManager.getSearchQueryMapping Method  Dataset fill  Start");
-                da.Fill(dsResult);
-                writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - Inside IdmManager.getSearchQueryMapping Method  Dataset fill  End");
-                writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - Inside IdmManager.getSearchQueryMapping Method  Connection Close Start");
-                conn.Close();
-                writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - Inside IdmManager.getSearchQueryMapping Method  Connection Close End");
-                writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - Inside IdmManager.getSearchQueryMapping Method -End");
+                    dsResult = new DataSet();
+                    writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - Inside IdmManager.getSearchQueryMapping Method  Dataset fill  Start");
+                    da.Fill(dsResult);
+                    writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - Inside IdmManager.getSearchQueryMapping Method  Dataset fill  End");
+                    writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - Inside IdmManager.getSearchQueryMapping Method  Connection Close Start");
+                    conn.Close();
+                    writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - Inside IdmManager.getSearchQueryMapping Method  Connection Close End");
+                    writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - Inside IdmManager.getSearchQueryMapping Method -End");
+                }
             }
             catch (Exception ex)
             {
