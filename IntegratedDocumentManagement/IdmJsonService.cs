@@ -66,9 +66,10 @@ namespace IntegratedDocumentManagement
             }
             catch (Exception ex)
             {
-                IDMManager.writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - " + "Inside getAccessToken Method Exception - " + ex.Message + " " + ex.StackTrace);
+                IDMManager?.writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - " + "Inside getAccessToken Method Exception - " + ex.Message + " " + ex.StackTrace);
                 string requestbody = OperationContext.Current.RequestContext.RequestMessage.ToString();
                 string EndpointURL = OperationContext.Current.IncomingMessageHeaders.To.PathAndQuery;
+                throw;
             }
             return accessToken;
         }
@@ -88,9 +89,10 @@ namespace IntegratedDocumentManagement
             }
             catch (Exception ex)
             {
-                IDMManager.writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - " + "Inside uploadDocument Method Exception - " + ex.Message + " " + ex.StackTrace);
+                IDMManager?.writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - " + "Inside uploadDocument Method Exception - " + ex.Message + " " + ex.StackTrace);
                 string requestbody = OperationContext.Current.RequestContext.RequestMessage.ToString();
                 string EndpointURL = OperationContext.Current.IncomingMessageHeaders.To.PathAndQuery;
+                throw;
             }
             if (accessToken != null)
             {
@@ -114,9 +116,10 @@ namespace IntegratedDocumentManagement
             }
             catch (Exception ex)
             {
-                IDMManager.writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - " + "Inside searchdDocument Method Exception - " + ex.Message + " " + ex.StackTrace);
+                IDMManager?.writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - " + "Inside searchdDocument Method Exception - " + ex.Message + " " + ex.StackTrace);
                 string requestbody = OperationContext.Current.RequestContext.RequestMessage.ToString();
                 string EndpointURL = OperationContext.Current.IncomingMessageHeaders.To.PathAndQuery;
+                throw;
             }
             if (accessToken != null)
             {
@@ -141,9 +144,10 @@ namespace IntegratedDocumentManagement
             }
             catch (Exception ex)
             {
-                IDMManager.writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - " + "Inside getDocumentCount Method Exception - " + ex.Message + " " + ex.StackTrace);
+                IDMManager?.writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - " + "Inside getDocumentCount Method Exception - " + ex.Message + " " + ex.StackTrace);
                 string requestbody = OperationContext.Current.RequestContext.RequestMessage.ToString();
                 string EndpointURL = OperationContext.Current.IncomingMessageHeaders.To.PathAndQuery;
+                throw;
             }
             if (accessToken != null)
             {
@@ -182,9 +186,10 @@ namespace IntegratedDocumentManagement
             }
             catch (Exception ex)
             {
-                IDMManager.writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - " + "Inside getAttributesMapping Method Exception - " + ex.Message + " " + ex.StackTrace);
+                IDMManager?.writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - " + "Inside getAttributesMapping Method Exception - " + ex.Message + " " + ex.StackTrace);
                 string requestbody = OperationContext.Current.RequestContext.RequestMessage.ToString();
                 string EndpointURL = OperationContext.Current.IncomingMessageHeaders.To.PathAndQuery;
+                throw;
             }
             return AttributesMappingList;
         }
@@ -221,9 +226,10 @@ namespace IntegratedDocumentManagement
             }
             catch (Exception ex)
             {
-                IDMManager.writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - " + "Inside getSearchQueryMapping Method Exception - " + ex.Message + " " + ex.StackTrace);
+                IDMManager?.writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - " + "Inside getSearchQueryMapping Method Exception - " + ex.Message + " " + ex.StackTrace);
                 string requestbody = OperationContext.Current.RequestContext.RequestMessage.ToString();
                 string EndpointURL = OperationContext.Current.IncomingMessageHeaders.To.PathAndQuery;
+                throw;
             }
             return SearchQueryMappingList;
         }
@@ -295,9 +301,10 @@ namespace IntegratedDocumentManagement
             }
             catch (Exception ex)
             {
-                IDMManager.writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - " + "Inside getIDMAccessToken Method Exception - " + ex.Message + " " + ex.StackTrace);
+                IDMManager?.writeLogsToFile(Environment.NewLine + DateTime.Now.ToString() + " - " + "Inside getIDMAccessToken Method Exception - " + ex.Message + " " + ex.StackTrace);
                 string requestbody = OperationContext.Current.RequestContext.RequestMessage.ToString();
                 string EndpointURL = OperationContext.Current.IncomingMessageHeaders.To.PathAndQuery;
+                throw;
             }
             return accessToken;
         }

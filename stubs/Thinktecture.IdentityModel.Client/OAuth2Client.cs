@@ -1,5 +1,6 @@
 // Stand-in for Thinktecture.IdentityModel.Client (not served by any registry): only the members that
-// IdmManager calls. The token request is handed on to the served IdentityModel package.
+// IdmManager calls. The token request is handed on to the served IdentityModel package; one that
+// cannot reach the identity service throws, as IdmManager's callers expect.
 using System;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -36,6 +37,8 @@ namespace Thinktecture.IdentityModel.Client
                 UserName = userName,
                 Password = password
             }).ConfigureAwait(false);
+            if (response.ErrorType == ResponseErrorType.Exception)
+                throw response.Exception;
             return new TokenResponse { AccessToken = response.AccessToken };
         }
     }
