@@ -60,8 +60,8 @@ namespace MELNELIN.IDM.Business
         }
 
         /// <summary>
-        /// Posts PostData with a bearer token and returns the response body, or an empty string if
-        /// the request failed.
+        /// Posts PostData with a bearer token and returns the response body; a failed request throws
+        /// its WebException.
         /// </summary>
         public string MakeRequest(string accessToken, string PostData, string RequestUrl, bool isJson)
         {
@@ -137,6 +137,7 @@ namespace MELNELIN.IDM.Business
                         }
                     }
                 }
+                throw;
             }
 
             return responseBody;

@@ -93,7 +93,7 @@ namespace IDM.Tests
             Assert.Equal("1", (string)JObject.Parse(Idm("getDocumentCount", new { searchQuery = Query("2") }))["items"]["searchCount"]);
             Assert.Empty(JObject.Parse(Idm("searchDcument", new { searchQuery = Query("3") }))["items"]["item"]);
             Assert.Equal("0", (string)JObject.Parse(Idm("getDocumentCount", new { searchQuery = Query("3") }))["items"]["searchCount"]);
-            Assert.Equal("", Idm("searchDcument", new { searchQuery = "" }));
+            Assert.Equal(HttpStatusCode.InternalServerError, Send("IdmJsonService.svc/searchDcument", new { searchQuery = "" }).StatusCode);
         }
 
         [Fact]
